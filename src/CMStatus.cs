@@ -97,20 +97,20 @@ namespace CMStatus
             }
             if (TuningControls.Find(x => x.Id == 0x2B) != null)  //ProcHot offset
             {
-                decimal def_val = TuningControls.Find(x => x.Id == 0x2A).DefaultValue;
-                decimal act_val = TuningControls.Find(x => x.Id == 0x2A).ActiveValue;
+                decimal def_val = TuningControls.Find(x => x.Id == 0x2B).DefaultValue;
+                decimal act_val = TuningControls.Find(x => x.Id == 0x2B).ActiveValue;
                 if (act_val > def_val) { warningOC = true; }
             }
             if (TuningControls.Find(x => x.Id == 0x60) != null)  //GT render clock limit
             {
-                decimal def_val = TuningControls.Find(x => x.Id == 0x2A).DefaultValue;
-                decimal act_val = TuningControls.Find(x => x.Id == 0x2A).ActiveValue;
+                decimal def_val = TuningControls.Find(x => x.Id == 0x60).DefaultValue;
+                decimal act_val = TuningControls.Find(x => x.Id == 0x60).ActiveValue;
                 if (act_val > def_val) { warningOC = true; }
             }
             if (TuningControls.Find(x => x.Id == 0x61) != null)  //GT Clock Limit 
                 {
-                decimal def_val = TuningControls.Find(x => x.Id == 0x2A).DefaultValue;
-                decimal act_val = TuningControls.Find(x => x.Id == 0x2A).ActiveValue;
+                decimal def_val = TuningControls.Find(x => x.Id == 0x61).DefaultValue;
+                decimal act_val = TuningControls.Find(x => x.Id == 0x61).ActiveValue;
                 if (act_val > def_val) { warningOC = true; }
             }
             if (TuningControls.Find(x => x.Id == 0x40) != null)  //voltage guardband
