@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Intel.Overclocking.SDK.Identification;
-using Intel.Overclocking.SDK.Monitoring;
 using Intel.Overclocking.SDK.Tuning;
 using System.Management;
 using System.ServiceProcess;
