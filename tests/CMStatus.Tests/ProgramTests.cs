@@ -10,8 +10,8 @@ namespace CMStatus.Tests
     public class ProgramTests
     {
         // Lays out a working folder as the stand-ins read it, runs `mono CMStatus.exe` there, and
-        // returns the folder, the controls file after the run and the event-log messages.
-        static (string dir, string[] controls, string[] entries) Run(string controls, byte[] xmp, string status = "Running")
+        // returns the service status, the controls file after the run and the event-log messages.
+        static (string status, string[] controls, string[] entries) Run(string controls, byte[] xmp, string status = "Running")
         {
             string dir = Path.Combine(Path.GetTempPath(), "cmstatus-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
@@ -33,7 +33,9 @@ namespace CMStatus.Tests
             string[] entries = Directory.Exists(log)
                 ? Directory.GetFiles(log).Select(f => File.ReadAllLines(f).Last().TrimEnd('\0')).ToArray()
                 : new string[0];
-            return (dir, File.ReadAllLines(Path.Combine(dir, "controls.txt")), entries);
+            var result = (File.ReadAllText(Path.Combine(dir, "XTU3SERVICE.status")), File.ReadAllLines(Path.Combine(dir, "controls.txt")), entries);
+            Directory.Delete(dir, true);
+            return result;
         }
 
         [Fact]
@@ -44,7 +46,7 @@ namespace CMStatus.Tests
 
             var run = Run("0x30 45 45 True False\n", xmp, "Stopped");
 
-            Assert.Equal("Running", File.ReadAllText(Path.Combine(run.dir, "XTU3SERVICE.status")));
+            Assert.Equal("Running", run.status);
             Assert.Contains("PL1=45 B:45", run.entries);
         }
 
