@@ -38,7 +38,7 @@ namespace Intel.Overclocking.SDK.Tuning
             file = Path.GetFullPath("controls.txt");
             controls = File.ReadAllLines(file).Where(line => line.Trim().Length > 0).Select(line =>
             {
-                string[] f = line.Split(new[] { ' ', '\t', ',' }, StringSplitOptions.RemoveEmptyEntries);
+                string[] f = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 return new ClientTuningControl
                 {
                     Id = Convert.ToUInt32(f[0], 16),
