@@ -85,13 +85,21 @@ namespace CMStatus.Tests
             string dir = Path.Combine(Path.GetTempPath(), "cmstatus-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             File.WriteAllText(Path.Combine(dir, "controls.txt"), "0x30 45 45 True False\n0x2B 0 0 False False\n");
+            string previous = Environment.CurrentDirectory;
             Environment.CurrentDirectory = dir;
+            try
+            {
+                var tuningInfo = new TuningInfo();
 
-            var tuningInfo = new TuningInfo();
-
-            Assert.Equal(new uint[] { 0x30 }, tuningInfo.GetAvailableControls().Select(c => c.Id));
-            Assert.True(tuningInfo.Tune(0x30, 50, out _));
-            Assert.Equal(50, tuningInfo.GetClientTuningControl(0x30).ActiveValue);
+                Assert.Equal(new uint[] { 0x30 }, tuningInfo.GetAvailableControls().Select(c => c.Id));
+                Assert.True(tuningInfo.Tune(0x30, 50, out _));
+                Assert.Equal(50, tuningInfo.GetClientTuningControl(0x30).ActiveValue);
+            }
+            finally
+            {
+                Environment.CurrentDirectory = previous;
+                Directory.Delete(dir, true);
+            }
         }
 
         [Fact]
