@@ -12,7 +12,7 @@ namespace CMStatus
     {
         static EventLog outlog = new EventLog();
         static TuningInfo tuningInfo;
-        static ITuningLibrary SetTuning;
+        static ITuningLibrary tuningLibrary;
         private static List<ClientTuningControl> TuningControls { get; set; }
         static void Main(string[] args)
         {
@@ -133,7 +133,7 @@ namespace CMStatus
 
             try
             {
-                SetTuning = TuningLibrary.Instance;
+                tuningLibrary = TuningLibrary.Instance;
                 // The firmware settings are read through a WMI method on the ACPI instance shown.
                 // The returned "Data" object carries the raw bytes.
                 ManagementObject ComId = new ManagementObject(@"root\WMI", @"GARNELIA_GET.InstanceName='ACPI\PNP0C14\0_0'", null);
@@ -370,7 +370,7 @@ namespace CMStatus
             // This value is overwritten by the out argument of Tune on the next line and is not
             // returned.
             rebootRequired = TuningControls.Find(x => x.Id == ID).RequiresReboot;
-            bool Sucess = SetTuning.Tune(ID, value, out rebootRequired);
+            bool Sucess = tuningLibrary.Tune(ID, value, out rebootRequired);
             return Sucess;
         }
     }
