@@ -366,12 +366,10 @@ namespace CMStatus
         /// </summary>
         private static bool Set_TuningID(uint ID, decimal value)
         {
-            bool rebootRequired = false;
             // This value is overwritten by the out argument of Tune on the next line and is not
             // returned.
-            rebootRequired = TuningControls.Find(x => x.Id == ID).RequiresReboot;
-            bool Sucess = tuningLibrary.Tune(ID, value, out rebootRequired);
-            return Sucess;
+            bool rebootRequired = TuningControls.Find(x => x.Id == ID).RequiresReboot;
+            return tuningLibrary.Tune(ID, value, out rebootRequired);
         }
     }
 
