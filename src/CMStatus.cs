@@ -139,10 +139,9 @@ namespace CMStatus
                 ManagementObject ComId = new ManagementObject(@"root\WMI", @"GARNELIA_GET.InstanceName='ACPI\PNP0C14\0_0'", null);
                 ManagementBaseObject results = ComId.InvokeMethod("GetXMP", null, null);
                 ManagementBaseObject outParams = results["Data"] as ManagementBaseObject;
-                byte[] DataByte = new byte[256];
-                // The 256-byte allocation is replaced by the array WMI returns. Offsets up to 222
-                // are read from that array, so a shorter array throws and is caught below.
-                DataByte = (byte[])outParams.GetPropertyValue("bytes");
+                // Offsets up to 222 are read from the array WMI returns, so a shorter array throws
+                // and is caught below.
+                byte[] DataByte = (byte[])outParams.GetPropertyValue("bytes");
                 // The first two bytes form a little-endian 16-bit word, and a word equal to 1 ends
                 // the pass before any control is touched or anything is logged.
                 if ((DataByte[1] << 8) + DataByte[0] == 1) { return; }
