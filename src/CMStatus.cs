@@ -136,12 +136,12 @@ namespace CMStatus
                 tuningLibrary = TuningLibrary.Instance;
                 // The firmware settings are read through a WMI method on the ACPI instance shown.
                 // The returned "Data" object carries the raw bytes.
-                ManagementObject ComId = new ManagementObject(@"root\WMI", @"GARNELIA_GET.InstanceName='ACPI\PNP0C14\0_0'", null);
-                ManagementBaseObject results = ComId.InvokeMethod("GetXMP", null, null);
-                ManagementBaseObject outParams = results["Data"] as ManagementBaseObject;
+                ManagementObject wmiObject = new ManagementObject(@"root\WMI", @"GARNELIA_GET.InstanceName='ACPI\PNP0C14\0_0'", null);
+                ManagementBaseObject results = wmiObject.InvokeMethod("GetXMP", null, null);
+                ManagementBaseObject data = results["Data"] as ManagementBaseObject;
                 // Offsets up to 222 are read from the array WMI returns, so a shorter array throws
                 // and is caught below.
-                byte[] DataByte = (byte[])outParams.GetPropertyValue("bytes");
+                byte[] DataByte = (byte[])data.GetPropertyValue("bytes");
                 // The first two bytes form a little-endian 16-bit word, and a word equal to 1 ends
                 // the pass before any control is touched or anything is logged.
                 if ((DataByte[1] << 8) + DataByte[0] == 1) { return; }
