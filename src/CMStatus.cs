@@ -263,9 +263,7 @@ namespace CMStatus
                 }
                 //Package PowerTDP
                 Val = DataByte[212];
-                // Id 0x4c and 0x4C are the same number, so the check and the lookup find the same
-                // control.
-                if (TuningControls.Find(x => x.Id == 0x4c) != null)
+                if (TuningControls.Find(x => x.Id == 0x4C) != null)
                 {
                     cur_active = TuningControls.Find(x => x.Id == 0x4C).ActiveValue;
                     if (Val != cur_active)
