@@ -150,13 +150,16 @@ namespace CMStatus.Tests
             Assert.Equal(new[] { "Arg666^3" }, run.entries);
         }
 
-        [Fact]
-        public void RaisedProcHotOffsetWarnsWithoutControl0x2A()
+        [Theory]
+        [InlineData("0x2B", 220)]
+        [InlineData("0x60", 221)]
+        [InlineData("0x61", 222)]
+        public void RaisedProcHotOffsetOrGtLimitWarnsWithoutControl0x2A(string id, int firmwareByte)
         {
             byte[] xmp = new byte[256];
-            xmp[220] = 3;
+            xmp[firmwareByte] = 3;
 
-            var run = Run("0x2A 0 0 False False\n0x2B 0 3 True False\n", xmp);
+            var run = Run("0x2A 0 0 False False\n" + id + " 0 3 True False\n", xmp);
 
             Assert.Contains("Arg666^3", run.entries);
         }
